@@ -4,7 +4,7 @@
  */
 namespace Talrenia.Common.Models;
 
-public class UploadResult<TKey>
+public class UploadResult<TKey> where TKey : struct
 {
     public TKey IDAttachment { get; set; }
     public string? BlobId { get; set; }
