@@ -232,7 +232,7 @@ public class S3Attachments<TKey> : AbstractAttachments<TKey>, IAttachmentBlobSto
         do
         {
             var response = await client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket, Prefix = prefix, ContinuationToken = continuationToken }, ct);
-            keys.AddRange(response.S3Objects.Select(o => o.Key));
+            keys.AddRange(response.S3Objects?.Select(o => o.Key) ?? []);
             continuationToken = response.IsTruncated == true ? response.NextContinuationToken : null;
         } while (continuationToken != null);
 
