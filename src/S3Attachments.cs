@@ -250,7 +250,7 @@ public class S3Attachments<TKey> : AbstractAttachments<TKey>, IAttachmentBlobSto
     /// "x.png" give "img/x.png".
     /// </summary>
     private static string ResolveKey(IAttachment<TKey> attachment)
-        => string.IsNullOrWhiteSpace(attachment.StorageKey) ? CombineKey(attachment.Directory, attachment.FileName) : attachment.StorageKey!;
+        => string.IsNullOrWhiteSpace(attachment.StorageKey) ? CombineKey(attachment.Directory, attachment.FileName) : attachment.StorageKey;
 
     private static string CombineKey(string? prefix, string fileName)
     {
