@@ -19,10 +19,8 @@ public static class S3AttachmentClientFactory
             {
                 ServiceURL = serviceUrl,
                 ForcePathStyle = forcePathStyle,
-#pragma warning disable CS0618
                 RequestChecksumCalculation = RequestChecksumCalculation.WHEN_REQUIRED,
                 ResponseChecksumValidation = ResponseChecksumValidation.WHEN_REQUIRED
-#pragma warning restore CS0618
             };
             // An empty access key builds the client without explicit keys, so the SDK's own
             // credential lookup applies and secretKey is not used.
